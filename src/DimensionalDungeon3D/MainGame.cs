@@ -384,7 +384,7 @@ namespace DimensionalDungeon3D {
 
                 world.Draw(GraphicsDevice, effect, camera);
 
-                spriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, null, GraphicsDevice.DepthStencilState, GraphicsDevice.RasterizerState, null, null);
+                spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, null, GraphicsDevice.DepthStencilState, GraphicsDevice.RasterizerState, null, null);
                 DrawScaledText(spriteBatch, "quads drawn : {0}", new Vector2(0, 0), Color.White, 20, draws);
             } else {
                 if (snapshot) {
@@ -395,7 +395,7 @@ namespace DimensionalDungeon3D {
                     world.Draw(GraphicsDevice, effect, camera);
                     GraphicsDevice.SetRenderTarget(null);
                 }
-                spriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, null, GraphicsDevice.DepthStencilState, GraphicsDevice.RasterizerState, null, null);
+                spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, null, GraphicsDevice.DepthStencilState, GraphicsDevice.RasterizerState, null, null);
                 spriteBatch.Draw(pausedScreen, new Rectangle(0, 0, GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height), new Color(Vector3.One * 0.5f));
                 DrawScreenRelativeText(spriteBatch, "PAUSED", new Vector2(0.5f, 0.05f), Color.White, new Vector2(1f, 0.1f), maxPortalDepth);
                 DrawScreenRelativeText(spriteBatch, "Press +/- to change the draw depth\nCurrent draw depth: {0}", new Vector2(0.5f, 0.15f), Color.White, new Vector2(1f, 0.1f), maxPortalDepth);
