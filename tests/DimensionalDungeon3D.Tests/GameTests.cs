@@ -37,7 +37,10 @@ namespace DimensionalDungeon3D.Tests {
             Frame();
         }
 
+        // what Game.Run does for a frame: SDL's events (the window's and the pointer's), then a tick
         void Frame(params Keys[] keys) {
+            object platform = typeof(Game).GetField("Platform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+            platform.GetType().GetMethod("SdlRunLoop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(platform, null);
             heldKeys.Clear();
             heldKeys.AddRange(keys);
             game.RunOneFrame();
@@ -58,10 +61,7 @@ namespace DimensionalDungeon3D.Tests {
         void Mouse(Point position, string action = "") {
             Rectangle window = game.Window.ClientBounds;
             Process.Start("xdotool", $"mousemove {window.X + position.X} {window.Y + position.Y} {action}").WaitForExit();
-            // what Game.Run does before each frame: SDL's events, after which it reads the pointer anew
-            object platform = typeof(Game).GetField("Platform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
-            platform.GetType().GetMethod("SdlRunLoop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(platform, null);
-            game.RunOneFrame();
+            Frame();
         }
 
         Camera Move(Camera camera, float x, float z) =>
@@ -204,6 +204,8 @@ namespace DimensionalDungeon3D.Tests {
         [Fact]
         public void ResizedWindow_ThePauseScreenButtonsFollowIt() {
             Load("NonEuclidean");
+            Assert.True(game.Window.AllowUserResizing);
+            // a resized window gives the game a back buffer of its new size, as here
             GraphicsDeviceManager graphics = (GraphicsDeviceManager)game.Services.GetService(typeof(IGraphicsDeviceManager));
             Point size = game.GraphicsDevice.Viewport.Bounds.Size;
             graphics.PreferredBackBufferWidth = 640;
