@@ -29,7 +29,7 @@ namespace DimensionalDungeon3D.Tests {
     [Collection("Game")]
     public class GameTests {
         readonly MainGame game;
-        // the keys SDL reports as held; RunOneFrame does not pump SDL's events, so the tests hold keys here
+        // the keys SDL reports as held: the tests hold keys here, in place of a keyboard
         static readonly List<Keys> heldKeys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         public GameTests(GameFixture fixture) {
@@ -88,6 +88,20 @@ namespace DimensionalDungeon3D.Tests {
             int width = game.pausedScreen.Width;
             Color ceiling = snapshot[5 * width + 5], floor = snapshot[snapshot.Length - 5 * width + 5];
             Assert.True(ceiling.R > floor.R && floor.R > 0, $"ceiling {ceiling}, floor {floor}");
+        }
+
+        [Fact]
+        public void PauseScreen_EveryLabelIsDrawnWholeOnTopOfItsButton() {
+            Load("NonEuclidean");
+            Color[] screen = Screen();
+            int width = game.GraphicsDevice.Viewport.Width;
+            foreach (Tuple<string, Vector4, Action> button in game.Buttons) {
+                // the label is scaled to fit nine tenths of its button; its glyphs are brighter than the button
+                Vector2 textSize = game.GetTextSize(button.Item1), fit = new Vector2(button.Item2.Z, button.Item2.W) * 0.9f * game.GraphicsDevice.Viewport.Bounds.Size.ToVector2() / textSize;
+                Rectangle rect = game.RelativeScreenRectToPixelRect(button.Item2);
+                int[] columns = Enumerable.Range(rect.Left, rect.Width).Where(x => Enumerable.Range(rect.Top, rect.Height).Any(y => screen[y * width + x].R > 160)).ToArray();
+                Assert.True(columns.Length > 0 && columns.Last() - columns.First() > 0.9f * textSize.X * Math.Min(fit.X, fit.Y), button.Item1);
+            }
         }
 
         [Fact]
@@ -178,6 +192,24 @@ namespace DimensionalDungeon3D.Tests {
             }
             // a portal drawn red shrinks and fades as it lies deeper
             Assert.True(red[0] > red[1] && red[1] > red[2] && red[2] > 0, string.Join(", ", red));
+        }
+
+        [Fact]
+        public void Effect_DropsPixelsBehindTheClipPlaneShowsTheVertexColourAndFogs() {
+            Load("NonEuclidean", false);
+            Camera camera = new Camera(Vector3.Zero, Vector2.Zero, 80); // looking along -z
+            Color centre(float distance, Vector3 clipNormal) {
+                game.GraphicsDevice.Clear(Color.Black);
+                Tuple<Vector3, Vector3> clipPlane = new Tuple<Vector3, Vector3>(new Vector3(0, 0, -3), clipNormal);
+                game.world.DrawQuad(game.GraphicsDevice, World.CreateQuadVertices(new Vector3(0, 0, -distance), Vector3.Up, Vector3.Right), new Color(229, 0, 0), game.effect, camera, clipPlane);
+                Color[] pixels = Screen();
+                return pixels[pixels.Length / 2 + game.GraphicsDevice.Viewport.Width / 2];
+            }
+            Color near = centre(5, Vector3.Zero);
+            Assert.True(near.R > 150 && near.G < 60, near.ToString());
+            Assert.Equal(near, centre(5, -Vector3.UnitZ));
+            Assert.Equal(Color.Black, centre(5, Vector3.UnitZ));
+            Assert.InRange(centre(25, Vector3.Zero).R, 1, near.R / 2);
         }
 
         [Fact]
