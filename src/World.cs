@@ -225,7 +225,7 @@ namespace DimensionalDungeon3D {
 
             int cross = MathF.Sign(Vector3.Cross(exitNormal, entryNormal).Y);
 
-            float angle = MathF.Acos(Vector3.Dot(exitNormal, entryNormal)) * (cross == 0 ? 1 : cross);
+            float angle = MathF.Acos(Math.Clamp(Vector3.Dot(exitNormal, entryNormal), -1, 1)) * (cross == 0 ? 1 : cross);
 
             return new Camera(
                 outPortal.Item1 + Vector3.Transform(camera.position - inPortal.Item1, Matrix.CreateRotationY(-angle)),

@@ -356,7 +356,7 @@ namespace DimensionalDungeon3D {
                     //always go with normal crossing, as if its not 0, the result is consistent with the other, and if its zero, anti normal rotations wont work
 
                     int normalCross = MathF.Sign(Vector3.Cross(targetNormal, portalNormal).Y);
-                    float targetrot = MathF.Acos(Vector3.Dot(targetNormal, portalNormal)) * (normalCross == 0 ? 1 : normalCross);
+                    float targetrot = MathF.Acos(Math.Clamp(Vector3.Dot(targetNormal, portalNormal), -1, 1)) * (normalCross == 0 ? 1 : normalCross);
                     
                     camera = new Camera(new Vector3(targetPos.X, 0, targetPos.Z), camera.yawpitch + new Vector2(MathHelper.ToDegrees(targetrot), 0), camera.fov);
 
@@ -378,7 +378,7 @@ namespace DimensionalDungeon3D {
         /// <param name="gameTime">Provides a snapshot of timing values.</param>
         protected override void Draw(GameTime gameTime) {
             draws = 0;
-            var spriteBatch = new SpriteBatch(GraphicsDevice);
+            using var spriteBatch = new SpriteBatch(GraphicsDevice);
             if (!paused) {
                 GraphicsDevice.Clear(backgroundColour);
 
@@ -389,6 +389,7 @@ namespace DimensionalDungeon3D {
             } else {
                 if (snapshot) {
                     snapshot = false;
+                    pausedScreen?.Dispose();
                     pausedScreen = new RenderTarget2D(GraphicsDevice, GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height, false, SurfaceFormat.Color, DepthFormat.Depth24Stencil8);
                     GraphicsDevice.SetRenderTarget(pausedScreen);
                     GraphicsDevice.Clear(backgroundColour);

@@ -126,10 +126,14 @@ namespace DimensionalDungeon3D.Tests {
             Press(Keys.Escape);
             Assert.False(game.paused);
             Assert.True(game.draws > 0);
+            // each frame's sprite batch is disposed, so the device holds none of them
+            var resources = (List<WeakReference>)typeof(GraphicsDevice).GetField("_resources", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game.GraphicsDevice);
+            Assert.DoesNotContain(resources, r => r.Target is SpriteBatch);
             RenderTarget2D snapshot = game.pausedScreen;
             Press(Keys.Escape);
             Assert.True(game.paused);
             Assert.NotSame(snapshot, game.pausedScreen);
+            Assert.True(snapshot.IsDisposed);
         }
 
         [Fact]
@@ -303,6 +307,20 @@ namespace DimensionalDungeon3D.Tests {
             Assert.Equal(7.5f, camera.position.X, 4);
             Assert.Equal(0, camera.position.Z, 4);
             Assert.Equal(180, camera.yawpitch.X, 3);
+        }
+
+        [Fact]
+        public void Portals_SlantedOnesFacingTheSameWayNeitherTurnNorLoseTheView() {
+            // two doorways facing the same slanted way, whose normals' dot product rounds to just over one
+            QuadVertices slanted = World.CreateQuadVertices(Vector3.Zero, Vector3.Up, new Vector3(3, 0, 3)), beyond = World.CreateQuadVertices(new Vector3(10, 0, 0), Vector3.Up, new Vector3(3, 0, 3));
+            game.world = new World(new List<QuadVertices>(), new List<Tuple<QuadVertices, QuadVertices>> { Tuple.Create(slanted, beyond) });
+            Camera camera = game.world.TransformCameraThroughPortal(new Camera(new Vector3(1, 0, -1), new Vector2(45, 0), 80), slanted, beyond);
+            Assert.Equal(new Vector3(11, 0, -1), camera.position);
+            Assert.Equal(45, camera.yawpitch.X);
+            camera = Move(new Camera(new Vector3(1, 0, -1), new Vector2(45, 0), 80), -2, 2);
+            Assert.Equal(9, camera.position.X, 4);
+            Assert.Equal(1, camera.position.Z, 4);
+            Assert.Equal(45, camera.yawpitch.X);
         }
 
         [Fact]
