@@ -221,24 +221,24 @@ namespace DimensionalDungeon3D {
                     }
                 }
             }
-            for (int x = 0; x * 2 < pixels.GetLength(1); x++) {
-                for (int y = 0; y * 2 < pixels.GetLength(0); y++) {
-                    if (isPortal(pixels[y * 2, x * 2], 0)) {
-                        byte portalRef = pixels[y * 2, x * 2].G;
+            for (int y = 0; y * 2 < pixels.GetLength(1); y++) {
+                for (int x = 0; x * 2 < pixels.GetLength(0); x++) {
+                    if (isPortal(pixels[x * 2, y * 2], 0)) {
+                        byte portalRef = pixels[x * 2, y * 2].G;
                         int? start = null;
-                        if (y * 2 >= 2 && isPortal(pixels[y * 2 - 1, x * 2], portalRef)) {
-                            start = y - 1;
-                        } else if (y * 2 + 1 < pixels.GetLength(0) && isPortal(pixels[y * 2 + 1, x * 2], portalRef)) {
-                            start = y;
+                        if (x * 2 >= 2 && isPortal(pixels[x * 2 - 1, y * 2], portalRef)) {
+                            start = x - 1;
+                        } else if (x * 2 + 1 < pixels.GetLength(0) && isPortal(pixels[x * 2 + 1, y * 2], portalRef)) {
+                            start = x;
                         }
                         if (start != null) {
                             int end = start.Value + 1;
-                            while (end * 2 + 1 < pixels.GetLength(0) && isPortal(pixels[end * 2 + 1, x * 2], portalRef)) {
+                            while (end * 2 + 1 < pixels.GetLength(0) && isPortal(pixels[end * 2 + 1, y * 2], portalRef)) {
                                 end++;
                             }
-                            var quadData = CreateWallQuad(start.Value, end - 1, x, true, start.Value == y - 1 ? Vector3.UnitZ : -Vector3.UnitZ);
+                            var quadData = CreateWallQuad(start.Value, end - 1, y, true, start.Value == x - 1 ? Vector3.UnitZ : -Vector3.UnitZ);
                             if (portalLinks.ContainsKey(portalRef)) {
-                                if (mapName == "Tardis" && y * 2 == pixels.GetLength(0) - 5 && x * 2 == pixels.GetLength(1) - 7) {
+                                if (mapName == "Tardis" && x * 2 == pixels.GetLength(0) - 5 && y * 2 == pixels.GetLength(1) - 7) {
                                     quadData = new Tuple<Vector3, Vector3, Vector2>(new Vector3(quadData.Item1.X - 15, 6, quadData.Item1.Z + 5), quadData.Item2, quadData.Item3);
                                 }
                                 links.Add(new Tuple<Tuple<Vector3, Vector3, Vector2>, Tuple<Vector3, Vector3, Vector2>>(portalLinks[portalRef], quadData));
@@ -246,7 +246,7 @@ namespace DimensionalDungeon3D {
                             } else {
                                 portalLinks.Add(portalRef, quadData);
                             }
-                            y = end;
+                            x = end;
                         }
                     }
                 }
