@@ -239,13 +239,13 @@ namespace DimensionalDungeon3D {
         public Vector3 GetNormal(int quadIndex) => GetNormal(GetAllVertices(quadIndex));
 
         internal static QuadVertices CreateQuadFromDefinition(Tuple<Vector3, Vector3, Vector2> quad) {
-            Vector3 corner = quad.Item1;
+            Vector3 centre = quad.Item1;
             Vector3 normal = quad.Item2;
             Vector2 size = quad.Item3;
             
             var up = normal == Vector3.Zero ? Vector3.UnitZ : Vector3.Up;
             var side = normal == Vector3.Zero ? Vector3.UnitX : Vector3.Normalize(Vector3.Cross(up, normal));
-            return CreateQuadVertices(corner, up * size.Y, side * size.X);
+            return CreateQuadVertices(centre, up * size.Y, side * size.X);
         }
     }
 }

@@ -157,8 +157,8 @@ namespace DimensionalDungeon3D {
                     addWall(lastBlackStretchStart.Value, (pixels.GetLength(1) - oy) / 2 - 1, x, false);
             }
 
-            Vector2 TRC = new Vector2(pixels.GetLength(0) / 2 / 2f, pixels.GetLength(1) / 2 / 2f); // map top right corner
-            Quads.Add(new Tuple<Vector3, Vector3, Vector2>(new Vector3(TRC.X, -1, TRC.Y), Vector3.Zero, TRC));
+            Vector2 mapCentre = new Vector2(pixels.GetLength(0) / 2 / 2f, pixels.GetLength(1) / 2 / 2f); // also half the map's size
+            Quads.Add(new Tuple<Vector3, Vector3, Vector2>(new Vector3(mapCentre.X, -1, mapCentre.Y), Vector3.Zero, mapCentre));
             Dictionary<byte, Vector2> ceilingCornerData = new Dictionary<byte, Vector2> { };
             for (int y = 0; y * 2 + 1 < pixels.GetLength(1); y++) {
                 int? lastBlackStretchStart = null;
