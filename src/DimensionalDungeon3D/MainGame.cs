@@ -100,7 +100,7 @@ namespace DimensionalDungeon3D {
             GraphicsDevice.DepthStencilState = new DepthStencilState() { };
             maxPortalDepth = mapNames.First(x => x.Item2 == mapName).Item3;
             Buttons = new List<Tuple<string, Vector4, Action>>();
-            float dimmer = 0.2f, ac = (0.9f - dimmer) / mapNames.Count;
+            float buttonsTop = 0.2f, buttonSpacing = (0.9f - buttonsTop) / mapNames.Count;
             Vector3 startpos = -Vector3.One;
 
             List<Tuple<Vector3, Vector3, Vector2>> Quads;
@@ -108,11 +108,11 @@ namespace DimensionalDungeon3D {
                 Quads.Add(CreateWallQuad(start, end, level, x, x ? Vector3.UnitZ : Vector3.UnitX));
 
             for (int i = 0; i < mapNames.Count; i++) {
-                Tuple<string, string, int> mapName = mapNames[i];
+                Tuple<string, string, int> mapInfo = mapNames[i];
                 Buttons.Add(new Tuple<string, Vector4, Action>(
-                    mapName.Item1,
-                    new Vector4(0.25f, dimmer + ac * i, 0.5f, ac * 0.9f),
-                    () => { ChangeMap(mapName.Item2); }));
+                    mapInfo.Item1,
+                    new Vector4(0.25f, buttonsTop + buttonSpacing * i, 0.5f, buttonSpacing * 0.9f),
+                    () => { ChangeMap(mapInfo.Item2); }));
             }
             startpos = Vector3.Zero;
             Quads = new List<Tuple<Vector3, Vector3, Vector2>> { };
