@@ -170,14 +170,14 @@ namespace DimensionalDungeon3D {
                             Quads.Add(new Tuple<Vector3, Vector3, Vector2>(new Vector3((lastBlackStretchStart.Value + x) / 2f, 1, y + 0.5f), Vector3.Zero, new Vector2((x - lastBlackStretchStart.Value) / 2f, 0.5f)));
                         lastBlackStretchStart = null;
                         if (isCeilingCorner(pixels[x * 2 + 1, y * 2 + 1], 0)) {
-                            byte skyRef = pixels[x * 2 + 1, y * 2 + 1].R;
-                            if (ceilingCornerData.ContainsKey(skyRef)) {
-                                Vector3 pos = new Vector3((x + ceilingCornerData[skyRef].X + 1) / 2f, 1, (y + ceilingCornerData[skyRef].Y + 1) / 2f);
-                                Vector2 size = new Vector2((x - ceilingCornerData[skyRef].X + 1) / 2f, (y - ceilingCornerData[skyRef].Y + 1) / 2f);
+                            byte ceilingRef = pixels[x * 2 + 1, y * 2 + 1].R;
+                            if (ceilingCornerData.ContainsKey(ceilingRef)) {
+                                Vector3 pos = new Vector3((x + ceilingCornerData[ceilingRef].X + 1) / 2f, 1, (y + ceilingCornerData[ceilingRef].Y + 1) / 2f);
+                                Vector2 size = new Vector2((x - ceilingCornerData[ceilingRef].X + 1) / 2f, (y - ceilingCornerData[ceilingRef].Y + 1) / 2f);
                                 Quads.Add(new Tuple<Vector3, Vector3, Vector2>(pos, Vector3.Zero, size));
-                                ceilingCornerData.Remove(skyRef);
+                                ceilingCornerData.Remove(ceilingRef);
                             } else {
-                                ceilingCornerData.Add(skyRef, new Vector2(x, y));
+                                ceilingCornerData.Add(ceilingRef, new Vector2(x, y));
                             }
                         }
                     }
