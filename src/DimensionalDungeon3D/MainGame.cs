@@ -322,13 +322,13 @@ namespace DimensionalDungeon3D {
                 if (throughPortal > 0 && throughPortal == i) continue;
                 QuadVertices quad = allQuads[i];
                 if (quad.Item1.Y == quad.Item2.Y) continue; // if its the same y position its a ceiling or floor, and floors + ceilings arent currently supported
-                Vector2 qoa = new Vector2(quad.Item1.X, quad.Item1.Z), qca = new Vector2(quad.Item3.X, quad.Item3.Z);
-                qca -= qoa;
+                Vector2 quadStart = new Vector2(quad.Item1.X, quad.Item1.Z), quadSide = new Vector2(quad.Item3.X, quad.Item3.Z);
+                quadSide -= quadStart;
                 Vector2? place;
                 if (i < world.QuadsVertices.Count) {
-                    place = Tools.WallCollide(pos, moveDelta, qoa, qca, new Vector2(world.GetNormal(quad).X, world.GetNormal(quad).Z), 0.1f);
+                    place = Tools.WallCollide(pos, moveDelta, quadStart, quadSide, new Vector2(world.GetNormal(quad).X, world.GetNormal(quad).Z), 0.1f);
                 } else {
-                    place = Tools.DetermineLineIntersection(pos, moveDelta, qoa, qca);
+                    place = Tools.DetermineLineIntersection(pos, moveDelta, quadStart, quadSide);
                 }
                 if (place != null) {
                     collisions.Add(i, place.Value);
