@@ -148,10 +148,10 @@ namespace DimensionalDungeon3D {
 
                             int side = MathF.Sign(Vector3.Dot(Portal.Item1 - camera.position, GetNormal(Portal)));
 
-                            Tuple<Vector3, Vector3> clipPlane2 = new (inPortal.Item1, GetNormal(inPortal) * side);
-                            Tuple<Tuple<Vector3, Vector3>, Tuple<Vector3, Vector3>> sideClipPlanes2 = new (new (transformedCamera.position, Vector3.Normalize(Vector3.Cross(inPortal.Item1 - transformedCamera.position, Vector3.Up)) * side), new (transformedCamera.position, -Vector3.Normalize(Vector3.Cross(inPortal.Item3 - transformedCamera.position, Vector3.Up)) * side));
+                            Tuple<Vector3, Vector3> portalClipPlane = new (inPortal.Item1, GetNormal(inPortal) * side);
+                            Tuple<Tuple<Vector3, Vector3>, Tuple<Vector3, Vector3>> portalSideClipPlanes = new (new (transformedCamera.position, Vector3.Normalize(Vector3.Cross(inPortal.Item1 - transformedCamera.position, Vector3.Up)) * side), new (transformedCamera.position, -Vector3.Normalize(Vector3.Cross(inPortal.Item3 - transformedCamera.position, Vector3.Up)) * side));
 
-                            Draw(graphics, effect, transformedCamera, depth + 1, i + 1 - 2 * (i % 2), clipPlane2, sideClipPlanes2);
+                            Draw(graphics, effect, transformedCamera, depth + 1, i + 1 - 2 * (i % 2), portalClipPlane, portalSideClipPlanes);
                             
                             graphics.BlendState = new () {
                                 ColorWriteChannels = ColorWriteChannels.None,
