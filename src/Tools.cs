@@ -64,7 +64,6 @@ namespace DimensionalDungeon3D {
                                            Vector2 wallDelta,
                                            Vector2 wallNormal,
                                            float thickness = 0.1f) {
-            float drn = Vector2Cross(moveDelta, wallDelta);
             bool aWithin = PointWithinRect(ProjectPointToPlane(moveStart, wallStart, wallNormal),
                                            Vector2.Min(wallStart, wallStart + wallDelta),
                                            Vector2.Max(wallStart, wallStart + wallDelta));
