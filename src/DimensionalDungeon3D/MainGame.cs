@@ -118,8 +118,8 @@ namespace DimensionalDungeon3D {
             Quads = new List<Tuple<Vector3, Vector3, Vector2>> { };
             List<Tuple<Tuple<Vector3, Vector3, Vector2>, Tuple<Vector3, Vector3, Vector2>>> links = new List<Tuple<Tuple<Vector3, Vector3, Vector2>, Tuple<Vector3, Vector3, Vector2>>>();
             System.Drawing.Color[,] pixels;
-            using (StreamReader stream = new StreamReader(Tools.LoadFile("CustomMaps/" + mapName + ".png"))) {
-                System.Drawing.Bitmap map = new System.Drawing.Bitmap(stream.BaseStream);
+            using (Stream stream = Tools.LoadFile("CustomMaps/" + mapName + ".png")) {
+                System.Drawing.Bitmap map = new System.Drawing.Bitmap(stream);
                 pixels = new System.Drawing.Color[map.Width, map.Height];
                 for (int y = 0; y < pixels.GetLength(1); y++) {
                     for (int x = 0; x < pixels.GetLength(0); x++) {
