@@ -4,10 +4,6 @@ using Microsoft.Xna.Framework.Input;
 using System;
 using System.Reflection;
 
-using static DimensionalDungeon3D.Tools;
-
-using static Microsoft.Xna.Framework.MathHelper;
-
 namespace DimensionalDungeon3D {
     public static class Tools {
         public static MainGame MainGame;
